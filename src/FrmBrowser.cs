@@ -252,6 +252,7 @@ namespace TwoChDatGet
 			this.Controls.Add(this.statusStrip1);
 			this.Controls.Add(this.menuStrip1);
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.KeyPreview = true;
 			this.MainMenuStrip = this.menuStrip1;
 			this.Name = "FrmBrowser";
 			this.Text = "FrmBrowser";
@@ -541,7 +542,8 @@ namespace TwoChDatGet
 
 			// かつ読み込む
 			webBrowser1.Navigate("file://" + tempHtmlPath + (sAnc!=null?("#"+sAnc):""));
-			webBrowser1.Document.Focus();
+			if(webBrowser1.Document != null)
+				webBrowser1.Document.Focus();
 		}
 
 		// datの内容をHTML化して一時ファイルに書き出す
