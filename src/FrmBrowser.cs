@@ -351,7 +351,7 @@ namespace TwoChDatGet
 		private void cmOpen_Click(object sender, System.EventArgs e)
 		{
 			openFileDialog1.Filter = "datファイル (*.dat)|*.dat";
-			openFileDialog1.InitialDirectory = Environment.SpecialFolder.Personal.ToString();
+			openFileDialog1.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 			if(openFileDialog1.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 				return;
 
@@ -362,7 +362,7 @@ namespace TwoChDatGet
 			StreamReader sr = null;
 			try
 			{
-				fs = new FileStream(openFileDialog1.FileName, FileMode.Open);
+				fs = new FileStream(openFileDialog1.FileName, FileMode.Open, FileAccess.Read);
 				sr = new StreamReader(fs, Encoding.Default);
 
 				StringBuilder sb = new StringBuilder();
@@ -423,7 +423,7 @@ namespace TwoChDatGet
 			 */
 			saveFileDialog1.Filter = "datファイル (*.dat)|*.dat";
 			saveFileDialog1.FileName = this.filenm;
-			saveFileDialog1.InitialDirectory = Environment.SpecialFolder.Personal.ToString();
+			saveFileDialog1.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 			if(saveFileDialog1.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 				return;
 
@@ -477,7 +477,7 @@ namespace TwoChDatGet
 			 */
 			saveFileDialog1.FileName = "";
 			saveFileDialog1.Filter = "HTMLファイル (*.html)|*.html";
-			saveFileDialog1.InitialDirectory = Environment.SpecialFolder.Personal.ToString();
+			saveFileDialog1.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 			if(saveFileDialog1.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 				return;
 
@@ -757,6 +757,12 @@ namespace TwoChDatGet
 				}
 
 				i = ii;
+
+				// 番号のないアンカーは文字のまま残す
+				if(ii == h + anc.Length) {
+					sb.Append(anc);
+					continue;
+				}
 				sb.Append("<a href=\"#n").Append(num).Append("\""
 					+ " onmouseover=\"hovtxt('t" + num + "')\">&gt;&gt;")
 					.Append(num)
@@ -881,7 +887,7 @@ namespace TwoChDatGet
 
 				StringBuilder sburl = new StringBuilder();
 				int k = j + l;
-				while(s.Length > k && (s[k] > 0x20 && s[k] <= 0x7A)) {
+				while(s.Length > k && (s[k] > 0x20 && s[k] <= 0x7E)) {
 					sburl.Append(s[k]);
 					k++;
 				}

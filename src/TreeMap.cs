@@ -85,11 +85,14 @@ namespace TwoChDatGet {
 		}
 
 		/// <summary>
-		/// Counts keys, not values.
+		/// Counts the values of every key, as many as CopyTo writes.
 		/// </summary>
 		int ICollection.Count {
 			get {
-				return ht.Count;
+				int count = 0;
+				foreach (ArrayList list in ht.Values)
+					count += list.Count;
+				return count;
 			}
 		}
 

@@ -46,9 +46,9 @@ namespace TwoChDatGet.Tests
 			Assert.False(tm.ContainsOf("b", 1));
 			Assert.False(tm.ContainsOf("x", 1));
 
+			// Count の大きさの配列に CopyTo がすべての値を書き込める
 			ICollection c = tm;
-			Assert.Equal(2, c.Count);
-			object[] all = new object[3];
+			object[] all = new object[c.Count];
 			c.CopyTo(all, 0);
 			Array.Sort(all);
 			Assert.Equal(new object[] { 1, 2, 3 }, all);
