@@ -522,7 +522,7 @@ namespace TwoChDatGet
 				// コンボボックスに登録
 				this.toolStripComboBox1.Items.Clear();
 				for(int i = 0; i < alIdTmp.Count; i++) {
-					toolStripComboBox1.Items.Add(((String)alIdTmp[i]));
+					toolStripComboBox1.Items.Add(alIdTmp[i]);
 				}
 
 				// 各種表示
@@ -798,7 +798,7 @@ namespace TwoChDatGet
 			int j = i;	// next
 			int num = 0;
 
-			while((j = dat.IndexOf('\n', i)) >= 0) {
+			while((j = dat.IndexOf(LF, i)) >= 0) {
 				OneRes r = new OneRes();
 
 				// get a line including "idtag"
