@@ -847,13 +847,13 @@ namespace TwoChDatGet
 			StringBuilder sb = new StringBuilder();
 			int i = 0;
 			int h = 0;
-			bool b1 = true;
+			bool bAppendRest = true;
 
 			while((h = s.IndexOf("<a", i)) >= 0) {
 				sb.Append(s.Substring(i, h - i));
 				int j = s.IndexOf(">", h);
 				if(j < 0) {
-					b1 = false;
+					bAppendRest = false;
 					break;
 				}
 
@@ -866,7 +866,7 @@ namespace TwoChDatGet
 				i = k + 4;
 			}
 
-			if(b1)
+			if(bAppendRest)
 			sb.Append(s.Substring(i));
 			return sb.ToString();
 		}
@@ -987,14 +987,14 @@ namespace TwoChDatGet
 				HtmlElementCollection ec = webBrowser1.Document.All;
 				for(int i = 0; i < ec.Count; i++) {
 					if("idlk".Equals(ec[i].Id)) {
-						ec[i].DoubleClick += new HtmlElementEventHandler(this.FrmBrowser_DoubleClick);
+						ec[i].DoubleClick += new HtmlElementEventHandler(this.idlk_DoubleClick);
 					}
 				}
 				b1st = false;
 			}
 		}
 
-		private void FrmBrowser_DoubleClick(object sender, HtmlElementEventArgs e)
+		private void idlk_DoubleClick(object sender, HtmlElementEventArgs e)
 		{
 			if(sender.GetType() != typeof(HtmlElement))
 				return;
