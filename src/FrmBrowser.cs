@@ -412,7 +412,7 @@ namespace TwoChDatGet
 			 */
 			if(dat == null || dat.Length < 1) {
 				MessageBox.Show(
-					Properties.Resources.MSG_WARN_4
+					Properties.Resources.MSG_WARN_NODAT
 					, Properties.Resources.PRODUCT_NAME
 				);
 				return;
@@ -466,7 +466,7 @@ namespace TwoChDatGet
 			 */
 			if(dat == null || dat.Length < 1) {
 				MessageBox.Show(
-					Properties.Resources.MSG_WARN_4
+					Properties.Resources.MSG_WARN_NODAT
 					, Properties.Resources.PRODUCT_NAME
 					);
 				return;

@@ -90,9 +90,9 @@ namespace TwoChDatGet.Properties {
         /// <summary>
         ///   保存するdatがありません。先にdatを開いてください。 に類似しているローカライズされた文字列を検索します。
         /// </summary>
-        internal static string MSG_WARN_4 {
+        internal static string MSG_WARN_NODAT {
             get {
-                return ResourceManager.GetString("MSG_WARN_4", resourceCulture);
+                return ResourceManager.GetString("MSG_WARN_NODAT", resourceCulture);
             }
         }
         
